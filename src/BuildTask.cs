@@ -62,19 +62,12 @@ namespace BrisaFen.Rendering.Nature {
     public BuildTask Combine(BuildTask other) {
 
       // A null array on either side means "rebuild all". It has to win over any partial set, so
-      // the merged task keeps DetailLayers null.
+      // the merged task keeps DirtyLayers null.
       if (other.DirtyLayers == null) {
         DirtyLayers = null;
-      } else {
+      } else if (DirtyLayers != null) {
         for (int i = 0; i < other.DirtyLayers.Length; i++) {
-          if (other.DirtyLayers[i]) {
-            // This task holds null, which already means "all", so nothing needs to be set. A null
-            // here is only replaced when other marks a layer.
-            if (DirtyLayers == null) {
-              DirtyLayers = new bool[other.DirtyLayers.Length];
-            }
-            DirtyLayers[i] = true;
-          }
+          if (other.DirtyLayers[i]) DirtyLayers[i] = true;
         }
       }
       return this;
