@@ -94,8 +94,9 @@ namespace BrisaFen.Rendering.Nature {
     }
 
     public void Move(Vector3 offset, bool clearCache) {
-      if (IsCompressed) Translation = Matrix4x4.Translate(offset) * Translation;
-      for (int i = 0; i < Instances.Count; i++) Instances[i] = Matrix4x4.Translate(offset) * Instances[i];
+      Matrix4x4 translate = Matrix4x4.Translate(offset);
+      if (IsCompressed) Translation = translate * Translation;
+      for (int i = 0; i < Instances.Count; i++) Instances[i] = translate * Instances[i];
       _instanceBounds.center += offset;
       WorldBounds = new Bounds(WorldBounds.center + offset, WorldBounds.size);
       Replacement?.Move(offset, clearCache);

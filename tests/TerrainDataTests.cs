@@ -64,6 +64,23 @@ namespace BrisaFen.Rendering.Nature.Tests {
     }
 
     [Fact]
+    public void AnAlphamapEditIsReloadedOnRefresh() {
+      var terrain = TestTerrain.Create();
+      var terrainData = TestTerrain.CreateData(terrain);
+      terrainData.Refresh(TerrainData.RefreshFlags.Alphamaps, new TerrainRect(4, 5, 3, 2));
+      Assert.False(terrainData.RequiresRebuild);
+
+      var alphamap = new float[2, 3, 1];
+      alphamap[0, 2, 0] = 0.75f;
+      terrain.terrainData.SetAlphamaps(4, 5, alphamap);
+      terrainData.Refresh(TerrainData.RefreshFlags.Alphamaps, new TerrainRect(4, 5, 3, 2));
+
+      Assert.True(terrainData.RequiresRebuild);
+      Assert.Equal(0.75f, terrainData.Alphamaps[5, 6, 0]);
+      Assert.Equal(0, terrainData.Alphamaps[6, 5, 0]);
+    }
+
+    [Fact]
     public void TheModificationHistoryNamesTheLayerThatAnEditChanged() {
       var terrain = TestTerrain.Create();
       var terrainData = TestTerrain.CreateData(terrain, true);

@@ -10,7 +10,6 @@ namespace UnityEngine {
 
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => value < 0 ? 0 : value > 1 ? 1 : value;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);

@@ -63,7 +63,6 @@ namespace UnityEngine {
   }
 
   public static class Debug {
-    public static void Log(object message) => Console.WriteLine(message);
     public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
   }
 
@@ -84,8 +83,6 @@ namespace UnityEngine.Profiling {
 namespace Unity.Collections {
 
   public enum Allocator {
-    Temp,
-    TempJob,
     Persistent
   }
 

@@ -20,7 +20,7 @@ namespace UnityEngine {
     readonly List<int[,]> _detailLayers = new List<int[,]>();
     DetailPrototype[] _detailPrototypes = new DetailPrototype[0];
     float[,,] _alphamaps = new float[16, 16, 1];
-    Texture2D[] _alphamapTextures = { new Texture2D() };
+    readonly Texture2D[] _alphamapTextures = { new Texture2D() };
 
     public Vector3 size = new Vector3(32, 32, 32);
 
@@ -49,10 +49,7 @@ namespace UnityEngine {
       }
     }
 
-    public int alphamapResolution {
-      get => _alphamaps.GetLength(0);
-      set => _alphamaps = new float[value, value, alphamapLayers];
-    }
+    public int alphamapResolution => _alphamaps.GetLength(0);
 
     public int alphamapLayers => _alphamaps.GetLength(2);
 
@@ -103,18 +100,12 @@ namespace UnityEngine {
     }
 
     /// <summary>
-    /// Takes the layer count from the array, and counts an update on every alphamap texture.
+    /// Counts an update on every alphamap texture.
     /// </summary>
     public void SetAlphamaps(int x, int y, float[,,] map) {
-      int layers = map.GetLength(2);
-      if (layers != alphamapLayers) {
-        _alphamaps = new float[alphamapResolution, alphamapResolution, layers];
-        _alphamapTextures = new Texture2D[(layers + 3) / 4];
-        for (int i = 0; i < _alphamapTextures.Length; i++) _alphamapTextures[i] = new Texture2D();
-      }
       for (int j = 0; j < map.GetLength(0); j++)
         for (int i = 0; i < map.GetLength(1); i++)
-          for (int l = 0; l < layers; l++) _alphamaps[y + j, x + i, l] = map[j, i, l];
+          for (int l = 0; l < alphamapLayers; l++) _alphamaps[y + j, x + i, l] = map[j, i, l];
       foreach (var texture in _alphamapTextures) texture.IncrementUpdateCount();
     }
 
