@@ -27,7 +27,6 @@ namespace BrisaFen.Rendering.Nature {
     public int InstanceCount { get; private set; }
     public Bounds WorldBounds { get; private set; }
     public DetailLayer Replacement { get; private set; }
-    public bool IsDisposed { get; private set; }
 
     public bool RequiresCpuColor {
       get {
@@ -103,7 +102,6 @@ namespace BrisaFen.Rendering.Nature {
     }
 
     public void Dispose() {
-      IsDisposed = true;
       InstanceCount = 0;
       Instances.Clear();
       CompressedInstances.Clear();

@@ -34,11 +34,6 @@ namespace BrisaFen.Rendering.Nature
             return other.XMax > X && other.X < XMax && other.YMax > Y && other.Y < YMax;
         }
 
-        public override string ToString()
-        {
-            return string.Format("({0},{1} : {2}x{3})", X, Y, Width, Height);
-        }
-
         /// <summary>
         /// A flat box at height 0: the rect's y becomes z.
         /// </summary>
