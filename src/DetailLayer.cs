@@ -36,7 +36,6 @@ namespace BrisaFen.Rendering.Nature {
     }
 
     bool _isLocked;
-    bool _hasInstanceBounds;
     Bounds _instanceBounds;
 
     internal DetailLayer(TerrainDetail detail, Cell cell, bool compressed) {
@@ -74,7 +73,7 @@ namespace BrisaFen.Rendering.Nature {
     /// Fits WorldBounds to the instances' world positions, or takes the given bounds when there are none.
     /// </summary>
     public void RecalculateBounds(Bounds bounds) {
-      WorldBounds = _hasInstanceBounds ? _instanceBounds : bounds;
+      WorldBounds = InstanceCount > 0 ? _instanceBounds : bounds;
     }
 
     /// <summary>
@@ -113,10 +112,8 @@ namespace BrisaFen.Rendering.Nature {
     }
 
     void AddBoundsPoint(Vector3 position) {
-      InstanceCount++;
-      if (_hasInstanceBounds) _instanceBounds.Encapsulate(position);
+      if (InstanceCount++ > 0) _instanceBounds.Encapsulate(position);
       else _instanceBounds = new Bounds(position, Vector3.zero);
-      _hasInstanceBounds = true;
     }
 
     void AddColors(NativeArray<Vector4> colors, int count) {
