@@ -72,8 +72,8 @@ namespace BrisaFen.Rendering.Nature
         /// </summary>
         public void Clamp(TerrainData terrain)
         {
-            if (X < 0) X = 0;
-            if (Y < 0) Y = 0;
+            if (X < 0) { Width += X; X = 0; }
+            if (Y < 0) { Height += Y; Y = 0; }
 
             var resolution = terrain.AlphamapResolution;
 

@@ -116,6 +116,10 @@ namespace BrisaFen.Rendering.Nature
             Surface = new TerrainSurface(this);
             Modifications = new TerrainModificationHistory(this, enableThreads);
 
+            _onReceivedAlphamap = OnReceivedAlphamap;
+            _onReceivedDetailmap = OnReceivedDetailmap;
+            _onReceivedHeightmap = OnReceivedHeightmap;
+
             // Refresh(All) runs before RefreshMeshGenerator. Here settings equals _settings, so
             // RefreshMeshGenerator changes nothing and only Refresh decides RequiresRebuild.
             Refresh(RefreshFlags.All, default);
@@ -126,10 +130,6 @@ namespace BrisaFen.Rendering.Nature
             HeightmapTexelSize.x = Size.x / HeightmapResolution;
             HeightmapTexelSize.y = Size.y;
             HeightmapTexelSize.z = Size.z / HeightmapResolution;
-
-            _onReceivedAlphamap = OnReceivedAlphamap;
-            _onReceivedDetailmap = OnReceivedDetailmap;
-            _onReceivedHeightmap = OnReceivedHeightmap;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -410,8 +410,10 @@ namespace BrisaFen.Rendering.Nature
                 RequiresRebuild = true;
                 PrototypesChanged = true;
 
-                // When the prototype count changes, Previous is dropped so that
+                // When the prototype count changes, Previous is freed and dropped so that
                 // CopyDetailTextureFrom reallocates it at the new length.
+                if (PreviousDetailmaps != null)
+                    for (int i = 0; i < PreviousDetailmaps.Length; i++) PreviousDetailmaps[i]?.Dispose();
                 PreviousDetailmaps = null;
             }
             if (Terrain.DetailResolution != DetailResolution)

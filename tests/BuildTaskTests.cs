@@ -126,6 +126,19 @@ namespace BrisaFen.Rendering.Nature.Tests {
       Assert.Equal(new[] { true, true }, NewTask(grid, cell, new[] { true, false }).Combine(NewTask(grid, cell, new[] { false, true })).DirtyLayers);
     }
 
+    [Fact]
+    public void PaddedRectsAtTheTerrainsEdgeAreCutNotMoved() {
+      TerrainData terrainData = TestTerrain.CreateData(_terrain);
+      var origin = new TerrainRect(0, 0, 8, 8);
+
+      BuildTask.GetTerrainDataRects(terrainData, origin, out _, out _, out HeightmapRect heights, out _);
+      Assert.Equal((0, 0, 11, 11), (heights.X, heights.Y, heights.XMax, heights.YMax));
+      var details = new DetailmapRect(origin, terrainData, DetailmapRect.RoundingMethod.Cover, 1);
+      Assert.Equal((0, 0, 9, 9), (details.X, details.Y, details.XMax, details.YMax));
+      var alphas = new AlphamapRect(origin, terrainData, AlphamapRect.RoundingMethod.Cover, 1);
+      Assert.Equal((0, 0, 9, 9), (alphas.X, alphas.Y, alphas.XMax, alphas.YMax));
+    }
+
   }
 
 }
