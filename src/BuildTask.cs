@@ -216,7 +216,7 @@ namespace BrisaFen.Rendering.Nature {
     void ValidateDetailLayers(Cell cell, Detailmap[] detailmaps) {
 
       // DetailLayers can be null, if the cell has been disposed and the building process has been canceled
-      using (new Lock(cell.DetailLayersLock, ref cell.DetailLayersLockOwner, 8, Cell.LockIDs.NameLookup)) {
+      using (new Lock(cell.DetailLayersLock, ref cell.DetailLayersLockOwner, Cell.LockIDs.ValidateDetailLayers, Cell.LockIDs.NameLookup)) {
         // If the layer count changed, every old layer and its pending replacement is disposed, and
         // the cell gets a fresh empty array of the new size. BuildDetailLayer then fills it in.
         if (cell.DetailLayers.Length != detailmaps.Length) {
@@ -309,7 +309,7 @@ namespace BrisaFen.Rendering.Nature {
       SpawnResult spawnResult;
 
       // Check rebuild/replace
-      using (new Lock(cell.DetailLayersLock, ref cell.DetailLayersLockOwner, 7, Cell.LockIDs.NameLookup)) {
+      using (new Lock(cell.DetailLayersLock, ref cell.DetailLayersLockOwner, Cell.LockIDs.BuildDetailLayer, Cell.LockIDs.NameLookup)) {
         // The lock is released again before spawning. The index is checked once more under the
         // lock in ReplaceDetailLayer.
         if (cell.DetailLayers == null || layer >= cell.DetailLayers.Length) return null;
@@ -433,7 +433,7 @@ namespace BrisaFen.Rendering.Nature {
       CancellationToken cancellationToken) {
 
       // This is the only method that modifies the cell.DetailLayers base structure ...
-      using (new Lock(cell.DetailLayersLock, ref cell.DetailLayersLockOwner, 6, Cell.LockIDs.NameLookup)) {
+      using (new Lock(cell.DetailLayersLock, ref cell.DetailLayersLockOwner, Cell.LockIDs.ReplaceDetailLayer, Cell.LockIDs.NameLookup)) {
 
         // At this point it is important to check for cancellation, especially if we where really reading/writing
         // to/from the main thread. As usual we shouldn't really lock anything, but you never know how fast

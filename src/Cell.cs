@@ -78,7 +78,7 @@ namespace BrisaFen.Rendering.Nature {
     }
 
     internal void SetDetailLayers(DetailLayer[] layers) {
-      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, 1, Cell.LockIDs.NameLookup)) {
+      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, Cell.LockIDs.SetDetailLayers, Cell.LockIDs.NameLookup)) {
         DetailLayers = layers;
       }
     }
@@ -110,7 +110,7 @@ namespace BrisaFen.Rendering.Nature {
       if (_isDisposed) return;
       _isDisposed = true;
 
-      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, 2, Cell.LockIDs.NameLookup)) {
+      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, Cell.LockIDs.Dispose, Cell.LockIDs.NameLookup)) {
         for (int i = 0; i < DetailLayers.Length; i++) {
           ProfilerSampleScope.Begin("Dispose Detail Layer");
           if (DetailLayers[i] != null) {
@@ -135,7 +135,7 @@ namespace BrisaFen.Rendering.Nature {
 
       if (_isDisposed) return;
 
-      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, 3, Cell.LockIDs.NameLookup)) {
+      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, Cell.LockIDs.Clear, Cell.LockIDs.NameLookup)) {
         // This assumes DetailLayers is not null. The _isDisposed check above is what guarantees
         // it.
         for (int i = 0; i < DetailLayers.Length; i++) {
@@ -152,7 +152,7 @@ namespace BrisaFen.Rendering.Nature {
 
     public void Move(Vector3 offset, bool clearCache) {
 
-      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, 4, Cell.LockIDs.NameLookup)) {
+      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, Cell.LockIDs.Move, Cell.LockIDs.NameLookup)) {
 
         // Only the world bounds and the layers move. LocalBounds keeps its terrain-relative value.
         WorldBounds = new Bounds(WorldBounds.center + offset, WorldBounds.size);
@@ -172,7 +172,7 @@ namespace BrisaFen.Rendering.Nature {
 
       Bounds worldBounds = LocalBounds;
       worldBounds.center += TerrainData.Position;
-      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, 5, Cell.LockIDs.NameLookup)) {
+      using (new Lock(DetailLayersLock, ref DetailLayersLockOwner, Cell.LockIDs.RecalculateBounds, Cell.LockIDs.NameLookup)) {
         if (DetailLayers != null) {
           // first tracks whether any layer has been taken yet. A cell with no instances falls back
           // to the terrain-shifted LocalBounds.
