@@ -193,15 +193,10 @@ namespace BrisaFen.Rendering.Nature {
         ValidateDetailLayers(Cell, TerrainData.Detailmaps);
 
         // The result is the number of layers swapped in, or -1 if the build was cancelled.
-        int result = Build(cancellationToken, Cell, DirtyLayers, TerrainData.Density);
-        return result;
+        return Build(cancellationToken, Cell, DirtyLayers, TerrainData.Density);
 
       } catch (NullReferenceException) {
-        // Both branches return -1. A null reference while the data is torn down is treated the
-        // same as cancellation.
-        if (TerrainData == null || Cell == null) {
-        return -1;
-        }
+        // A null reference while the data is torn down is treated the same as cancellation.
         return -1;
       }
 
@@ -241,8 +236,6 @@ namespace BrisaFen.Rendering.Nature {
       bool[] dirtyLayers,
       float density) {
 
-      // skipped is set but never read here.
-      bool skipped = false;
       int replaced = 0;
       int layer = 0;
 
@@ -258,7 +251,6 @@ namespace BrisaFen.Rendering.Nature {
           // This indexes dirtyLayers by terrain layer, so the array must be at least as long as
           // Detailmaps.
           if (dirtyLayers[layer] == false) {
-            skipped = true;
             layer++;
             continue;
           }
