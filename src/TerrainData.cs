@@ -340,13 +340,12 @@ namespace BrisaFen.Rendering.Nature
         private void RefreshHeightmap(TerrainRect rect)
         {
             Profiling.ProfilerSampleScope.Begin("Refresh Height Map");
-            if (Terrain.HeightmapScale != HeightmapScale || Terrain.HeightmapResolution != HeightmapResolution || Terrain.HeightmapResolution != HeightmapResolution)
+            if (Terrain.HeightmapScale != HeightmapScale || Terrain.HeightmapResolution != HeightmapResolution)
             {
                 RequiresRebuild = true;
             }
             
             HeightmapScale = Terrain.HeightmapScale;
-            HeightmapResolution = Terrain.HeightmapResolution;
             HeightmapResolution = Terrain.HeightmapResolution;
 
             // The streamer's pending data is updated before the buffers are swapped below.
@@ -386,13 +385,12 @@ namespace BrisaFen.Rendering.Nature
             }
             if (Terrain.AlphamapResolution != AlphamapResolution) RequiresRebuild = true;
             AlphamapResolution = Terrain.AlphamapResolution;
-            if (Terrain.HeightmapScale != HeightmapScale || Terrain.HeightmapResolution != HeightmapResolution || Terrain.HeightmapResolution != HeightmapResolution)
+            if (Terrain.HeightmapScale != HeightmapScale || Terrain.HeightmapResolution != HeightmapResolution)
             {
                 RequiresRebuild = true;
             }
 
             HeightmapScale = Terrain.HeightmapScale;
-            HeightmapResolution = Terrain.HeightmapResolution;
             HeightmapResolution = Terrain.HeightmapResolution;
         }
 
