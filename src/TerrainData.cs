@@ -544,7 +544,7 @@ namespace BrisaFen.Rendering.Nature
             {
                 // With no buffer yet, this always reports a change, forcing the first load.
                 if (Alphamaps == null) return true;
-                var hash = false;
+                var changed = false;
                 for (var i = 0; i < _alphamapsHashes.Length; i++)
                 {
                     var alphamap = Terrain.GetAlphamapTexture(i);
@@ -553,10 +553,10 @@ namespace BrisaFen.Rendering.Nature
                         // The stored count is updated while checking, so each change is reported
                         // once.
                         _alphamapsHashes[i] = alphamap.updateCount;
-                        hash = true;
+                        changed = true;
                     }
                 }
-                return hash;
+                return changed;
             }
         }
         /// <summary>
