@@ -73,7 +73,6 @@ namespace BrisaFen.Rendering.Nature
 
         private readonly bool _multiThreaded;
         private TerrainDetail.Settings _settings;
-        private int[] _allLayers;
 
         /// <summary>
         /// The handlers are stored once so that every request passes the same delegate instead of
@@ -240,14 +239,13 @@ namespace BrisaFen.Rendering.Nature
                 int h = (int)rect.height;
 
                 var hr = HeightmapResolution;
-                var hm = Heights;
 
                 if (xBase < HeightmapResolution && yBase < HeightmapResolution)
                 {
                     w = Mathf.Min(Mathf.Min(w, heights.GetLength(1)), HeightmapResolution - xBase);
                     h = Mathf.Min(Mathf.Min(h, heights.GetLength(0)), HeightmapResolution - yBase);
 
-                    var heightsPtr = (float*)hm.GetUnsafePtr();
+                    var heightsPtr = (float*)Heights.GetUnsafePtr();
                     for (int x = 0; x < w; x++) for (int y = 0; y < h; y++)
                         {
                             // The buffer is addressed as x * resolution + y. For example, with
