@@ -39,20 +39,20 @@ namespace BrisaFen.Rendering.Nature
         public AlphamapRect(in TerrainRect rect, TerrainData terrain, RoundingMethod rounding = RoundingMethod.Adjacent, int padding = 0)
         {
             var alphamapRes = terrain.AlphamapResolution;
-            var ratio = terrain.Size;
+            var size = terrain.Size;
 
-            X = Mathf.FloorToInt(rect.X / ratio.x * alphamapRes);
-            Y = Mathf.FloorToInt(rect.Y / ratio.z * alphamapRes);
+            X = Mathf.FloorToInt(rect.X / size.x * alphamapRes);
+            Y = Mathf.FloorToInt(rect.Y / size.z * alphamapRes);
 
             if (rounding == RoundingMethod.Cover)
             {
-                Width = Mathf.CeilToInt(rect.XMax / ratio.x * alphamapRes) - X;
-                Height = Mathf.CeilToInt(rect.YMax / ratio.z * alphamapRes) - Y;
+                Width = Mathf.CeilToInt(rect.XMax / size.x * alphamapRes) - X;
+                Height = Mathf.CeilToInt(rect.YMax / size.z * alphamapRes) - Y;
             }
             else
             {
-                Width = Mathf.FloorToInt(rect.XMax / ratio.x * alphamapRes) - X;
-                Height = Mathf.FloorToInt(rect.YMax / ratio.z * alphamapRes) - Y;
+                Width = Mathf.FloorToInt(rect.XMax / size.x * alphamapRes) - X;
+                Height = Mathf.FloorToInt(rect.YMax / size.z * alphamapRes) - Y;
             }
 
             if (padding != 0)
@@ -99,8 +99,8 @@ namespace BrisaFen.Rendering.Nature
         public TerrainRect ToTerrainRect(TerrainData terrain)
         {
             var fAres = (float)terrain.AlphamapResolution;
-            var ratio = terrain.Size;
-            return new TerrainRect(X / fAres * ratio.x, Y / fAres * ratio.z, Width / fAres * ratio.x, Height / fAres * ratio.z);
+            var size = terrain.Size;
+            return new TerrainRect(X / fAres * size.x, Y / fAres * size.z, Width / fAres * size.x, Height / fAres * size.z);
         }
 
         public override string ToString()

@@ -49,21 +49,21 @@ namespace BrisaFen.Rendering.Nature
         /// </summary>
         public DetailmapRect(in TerrainRect rect, TerrainData terrain, RoundingMethod rounding = RoundingMethod.Adjacent, int padding = 0)
         {
-            var fDRes = terrain.DetailResolution;
-            var ratio = terrain.Size;
+            var detailRes = terrain.DetailResolution;
+            var size = terrain.Size;
 
-            X = Mathf.FloorToInt(rect.X / ratio.x * fDRes);
-            Y = Mathf.FloorToInt(rect.Y / ratio.z * fDRes);
+            X = Mathf.FloorToInt(rect.X / size.x * detailRes);
+            Y = Mathf.FloorToInt(rect.Y / size.z * detailRes);
             
             if (rounding == RoundingMethod.Cover)
             {
-                Width = Mathf.CeilToInt(rect.XMax / ratio.x * fDRes) - X;
-                Height = Mathf.CeilToInt(rect.YMax / ratio.z * fDRes) - Y;
+                Width = Mathf.CeilToInt(rect.XMax / size.x * detailRes) - X;
+                Height = Mathf.CeilToInt(rect.YMax / size.z * detailRes) - Y;
             }
             else
             {
-                Width = Mathf.FloorToInt(rect.XMax / ratio.x * fDRes) - X;
-                Height = Mathf.FloorToInt(rect.YMax / ratio.z * fDRes) - Y;
+                Width = Mathf.FloorToInt(rect.XMax / size.x * detailRes) - X;
+                Height = Mathf.FloorToInt(rect.YMax / size.z * detailRes) - Y;
             }
 
             if (padding != 0)
@@ -101,8 +101,8 @@ namespace BrisaFen.Rendering.Nature
         public TerrainRect ToTerrainRect(TerrainData terrain)
         {
             var fDRes = (float)terrain.DetailResolution;
-            var ratio = terrain.Size;
-            return new TerrainRect(X / fDRes * ratio.x, Y / fDRes * ratio.z, Width / fDRes * ratio.x, Height / fDRes * ratio.z);
+            var size = terrain.Size;
+            return new TerrainRect(X / fDRes * size.x, Y / fDRes * size.z, Width / fDRes * size.x, Height / fDRes * size.z);
         }
 
         public override string ToString()

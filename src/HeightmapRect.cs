@@ -38,21 +38,21 @@ namespace BrisaFen.Rendering.Nature
         /// </summary>
         public HeightmapRect(in TerrainRect rect, TerrainData terrain, RoundingMethod rounding = RoundingMethod.Adjacent, int padding = 0)
         {
-            var fRes = terrain.HeightmapResolution;
-            var ratio = terrain.Size;
+            var heightmapRes = terrain.HeightmapResolution;
+            var size = terrain.Size;
 
-            X = Mathf.FloorToInt(rect.X / ratio.x * fRes);
-            Y = Mathf.FloorToInt(rect.Y / ratio.z * fRes);
+            X = Mathf.FloorToInt(rect.X / size.x * heightmapRes);
+            Y = Mathf.FloorToInt(rect.Y / size.z * heightmapRes);
 
             if (rounding == RoundingMethod.Cover)
             {
-                Width = Mathf.CeilToInt(rect.XMax / ratio.x * fRes) - X;
-                Height = Mathf.CeilToInt(rect.YMax / ratio.z * fRes) - Y;
+                Width = Mathf.CeilToInt(rect.XMax / size.x * heightmapRes) - X;
+                Height = Mathf.CeilToInt(rect.YMax / size.z * heightmapRes) - Y;
             }
             else
             {
-                Width = Mathf.FloorToInt(rect.XMax / ratio.x * fRes) - X;
-                Height = Mathf.FloorToInt(rect.YMax / ratio.z * fRes) - Y;
+                Width = Mathf.FloorToInt(rect.XMax / size.x * heightmapRes) - X;
+                Height = Mathf.FloorToInt(rect.YMax / size.z * heightmapRes) - Y;
             }
 
             if (padding != 0)
@@ -90,8 +90,8 @@ namespace BrisaFen.Rendering.Nature
         public TerrainRect ToTerrainRect(TerrainData terrain)
         {
             var fRes = (float)terrain.HeightmapResolution;
-            var ratio = terrain.Size;
-            return new TerrainRect(X / fRes * ratio.x, Y / fRes * ratio.z, Width / fRes * ratio.x, Height / fRes * ratio.z);
+            var size = terrain.Size;
+            return new TerrainRect(X / fRes * size.x, Y / fRes * size.z, Width / fRes * size.x, Height / fRes * size.z);
         }
 
         public override string ToString()
